@@ -141,16 +141,14 @@ namespace WindowsFormsApplication1
                 return 0;
             }
 
-            SerialPort1.Write(Tx);
-
-            if (RunThreadRcvRx() == 0)
-            {
-                Rx = "";
-                // timeout 
-                return -1;
-            }
-            Rx = RxPck.ToString();
-            return 1;
+            // The text is sent and its reply decoded in the port's Encoding, as SerialPort.Write(string)
+            // does, and the transfer itself runs through Polling.
+            Byte[] bufferTx = SerialPort1.Encoding.GetBytes(Tx);
+            Byte[] bufferRx = new Byte[RxPck.Length];
+            int countRx = 0;
+            int status = Polling(bufferTx, bufferTx.Length, ref bufferRx, ref countRx);
+            Rx = SerialPort1.Encoding.GetString(bufferRx, 0, countRx);
+            return status;
         }
 
         public int Polling(Byte[] bufferTx, int countTx, ref Byte[] ReturnBufferRx, ref int ReturnCountRx)
@@ -181,10 +179,11 @@ namespace WindowsFormsApplication1
             }
             catch (Exception)
             {
-                // A failed write marks the port closed, so later calls return 0 until Open
-                // succeeds.
-                PortOpen = 0;
+                // A failed write closes the port, so later calls return 0 until Open succeeds.
+                // whRcvRx is set again so the first transfer after that does not wait on it.
+                whRcvRx.Set();
                 whLckTransferRx.Set();
+                Close();
                 return 0;
             }
 
