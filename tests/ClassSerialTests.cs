@@ -28,10 +28,16 @@ public class ClassSerialTests : IDisposable
     public void Dispose()
     {
         serial.Close();
-        device.Close();
-        socat.Kill();
-        socat.WaitForExit();
+        Unplug();
         Directory.Delete(dir, true);
+    }
+
+    // Closes the device and stops its socat pair, if any.
+    void Unplug()
+    {
+        device?.Close();
+        socat?.Kill();
+        socat?.WaitForExit();
     }
 
     // Starts a socat pair, stopping the one before if any, opens the device on its end B and
@@ -39,9 +45,7 @@ public class ClassSerialTests : IDisposable
     string Cable(string name)
     {
         string a = Path.Combine(dir, name + "A"), b = Path.Combine(dir, name + "B");
-        device?.Close();
-        socat?.Kill();
-        socat?.WaitForExit();
+        Unplug();
         socat = Process.Start("socat", $"pty,raw,echo=0,link={a} pty,raw,echo=0,link={b}");
         for (int i = 0; i < 100 && !(File.Exists(a) && File.Exists(b)); i++)
         {
