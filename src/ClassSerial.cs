@@ -14,7 +14,9 @@ namespace WindowsFormsApplication1
 
         private static Byte[] RxPck = new Byte[1024];
         private static ManualResetEvent whRcvRx = new ManualResetEvent(true);
-        private static ManualResetEvent whLckTransferRx = new ManualResetEvent(true);
+        // The transfer lock resets itself as WaitOne lets one thread through, so Polling and the
+        // receive handler cannot both pass it.
+        private static AutoResetEvent whLckTransferRx = new AutoResetEvent(true);
         private static ManualResetEvent whTimeoutFragmentRx = new ManualResetEvent(false);
         /// <summary>
         /// This starts set, so the first data event of a transfer does not block waiting for a
