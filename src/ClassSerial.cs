@@ -223,8 +223,7 @@ namespace WindowsFormsApplication1
 
         private int RunThreadRcvRx()
         {
-            System.Threading.Thread myThread;
-            myThread = new Thread(ThreadWaitRcvRx);
+            Thread myThread = new Thread(ThreadWaitRcvRx);
             if (myThread == null)
             {
                 return 0;
@@ -317,8 +316,7 @@ namespace WindowsFormsApplication1
                 whTimeoutFragRxEnd.WaitOne();
                 whTimeoutFragRxEnd.Reset();
                 whTimeoutFragmentRx.Reset();
-                System.Threading.Thread myThread;
-                myThread = new Thread(ThreadWaitFlagmentRx);
+                Thread myThread = new Thread(ThreadWaitFlagmentRx);
                 if (myThread == null)
                 {
                     return;
