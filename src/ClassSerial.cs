@@ -154,7 +154,6 @@ namespace WindowsFormsApplication1
 
         public int Polling(Byte[] bufferTx, int countTx, ref Byte[] ReturnBufferRx, ref int ReturnCountRx)
         {
-            int RunThreadRcvStatus;
             if (PortOpen == 0)
             {
                 ReturnCountRx = 0;
@@ -192,9 +191,7 @@ namespace WindowsFormsApplication1
             // bytes.
             whLckTransferRx.Set();
 
-            RunThreadRcvStatus = RunThreadRcvRx();
-
-            if (RunThreadRcvStatus == 0)
+            if (RunThreadRcvRx() == 0)
             {
                 ReturnCountRx = 0;
                 whLckTransferRx.Set();
